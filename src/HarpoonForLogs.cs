@@ -319,6 +319,9 @@ namespace TamedHarpoon
         }
     }
 
+    // What the harpoon hooked, if anything.
+    public enum Prise { Aucune, Rondin, Poisson, Tombe, Charrette, Objet }
+
     // Finds the things the harpoon hooks: logs, fish, tombstones, carts nobody uses and dropped items.
     public static class Prises
     {
