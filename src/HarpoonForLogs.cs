@@ -131,7 +131,7 @@ namespace TamedHarpoon
 
     // A tamed animal hit by the harpoon, or a thing the mod hooks, takes no damage
     // (the impact force is removed too, so as not to push it).
-    // Projectile_OnHit_Rondin_Patch then hooks the thing.
+    // Projectile_OnHit_Prise_Patch then hooks the thing.
     [HarmonyPatch(typeof(Projectile), nameof(Projectile.OnHit))]
     public static class Projectile_OnHit_Patch
     {
@@ -185,7 +185,7 @@ namespace TamedHarpoon
     // landed on nothing the mod hooks (and not on a creature), the closest thing within
     // GrabRadius is hooked instead.
     [HarmonyPatch(typeof(Projectile), nameof(Projectile.OnHit))]
-    public static class Projectile_OnHit_Rondin_Patch
+    public static class Projectile_OnHit_Prise_Patch
     {
         public static void Postfix(Collider collider, Vector3 hitPoint,
             Character ___m_owner, int ___m_statusEffectHash, bool ___m_didHit)
