@@ -66,8 +66,7 @@ public class HarpoonTests : IDisposable
             monde.Creer("dummy", "Default", monde.Chose.transform.position, 0.5f, 0f)
                 .AddComponent<FloatingTerrainDummy>().m_parent = monde.Chose.AddComponent<FloatingTerrain>();
         }
-        monde.Lancer();
-        monde.Simuler(2f);
+        Lancer(monde);
         Assert.True(Corde.Tient(monde.Chose));
         monde.Simuler(18f);
         float distance = monde.Distance, endurance = monde.Joueur.GetStamina();
